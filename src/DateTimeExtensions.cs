@@ -1,0 +1,9 @@
+namespace LanroVia;
+
+public static class DateTimeExtensions
+{
+    public static long GetEpochMilliseconds(this DateTime dateTime)
+    {
+        return new DateTimeOffset(dateTime).ToUnixTimeMilliseconds();
+    }
+}

@@ -1,0 +1,8 @@
+namespace LanroVia;
+
+public interface IWorkContextCore
+{
+    string ContextId { get; }
+
+    event Action<IWorkContextCore>? Disposing;
+}

@@ -1,0 +1,32 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Testing;
+using Xunit;
+
+namespace LanroVia.Tests;
+
+public class WorkContextMonitorTableTests
+{
+    private static readonly IHost TestHost = new HostBuilder().Build();
+    private static readonly FakeLogger Logger = new();
+
+    static WorkContextMonitorTableTests()
+    {
+        QuantumContexts.Context = new QuantumContext { RootServiceProvider = TestHost.Services, BootstrapLogger = Logger };
+    }
+
+    [Fact]
+    public void ScopeIsListedNewestFirstWithCallerPathAndLeavesOnDispose()
+    {
+        var first = TestHost.Services.CreateWorkContextScope("first");
+        Thread.Sleep(20);
+        using var second = TestHost.Services.CreateWorkContextScope("second");
+        var ids = new[] { first.ContextId, second.ContextId };
+        var listed = WorkContextMonitorTable.Instance.GetWorkContexts(x => ids.Contains(x.ContextId));
+        Assert.Equal(new[] { "second", "first" }, listed.Select(x => x.Name));
+        Assert.StartsWith(typeof(WorkContextMonitorTableTests).FullName + ".", listed[0].StackTrace[0]);
+        first.Dispose();
+        Assert.Equal(0, WorkContextMonitorTable.Instance.CountWorkContexts(x => x.ContextId == first.ContextId));
+        first.Dispose();
+        Assert.Equal("RemoveWorkContextMonitor Fail #" + first.ContextId, Logger.LatestRecord.Message);
+    }
+}
