@@ -80,10 +80,9 @@ public class WorkContextMonitorTable
         if (!result)
         {
             QuantumContexts.Context.BootstrapLogger.LogWarning("AddWorkContextMonitor Fail #" + workContext.ContextId);
+            return;
         }
         
-        // The handler is attached even when TryAdd failed, so disposing a duplicate id removes the
-        // entry registered by the earlier context with that id.
         workContext.Disposing += RemoveWorkContextMonitor;
     }
 

@@ -29,4 +29,28 @@ public class WorkContextMonitorTableTests
         first.Dispose();
         Assert.Equal("RemoveWorkContextMonitor Fail #" + first.ContextId, Logger.LatestRecord.Message);
     }
+
+    [Fact]
+    public void DisposingRefusedDuplicateKeepsOriginalEntry()
+    {
+        var table = new WorkContextMonitorTable();
+        var original = new TestContext();
+        var duplicate = new TestContext();
+        table.AddWorkContextMonitor(original, "original");
+        table.AddWorkContextMonitor(duplicate, "duplicate");
+        Assert.Equal("AddWorkContextMonitor Fail #same", Logger.LatestRecord.Message);
+        duplicate.Dispose();
+        Assert.Equal("original", Assert.Single(table.GetWorkContexts()).Name);
+        original.Dispose();
+        Assert.Equal(0, table.CountWorkContexts());
+    }
+
+    private class TestContext : IWorkContextCore
+    {
+        public string ContextId => "same";
+
+        public event Action<IWorkContextCore>? Disposing;
+
+        public void Dispose() => Disposing?.Invoke(this);
+    }
 }
