@@ -14,6 +14,7 @@ public class WorkContextMonitorTable
 
     public WorkContextMonitorTable()
     {
+        Task.Run(ConsoleMonitor);
     }
     public IReadOnlyList<WorkContextMonitorInfo> GetWorkContexts(Func<WorkContextMonitorInfo, bool>? predicate = null)
     {

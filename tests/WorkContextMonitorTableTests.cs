@@ -45,6 +45,22 @@ public class WorkContextMonitorTableTests
         Assert.Equal(0, table.CountWorkContexts());
     }
 
+    [Fact]
+    public async Task MonitorPrintsCountUntilHostStops()
+    {
+        var output = new StringWriter();
+        Console.SetOut(output);
+        await TestHost.StartAsync();
+        new WorkContextMonitorTable();
+        await Task.Delay(2000);
+        Assert.Contains("WorkContexts Counts: 0", output.ToString());
+        await TestHost.StopAsync();
+        await Task.Delay(1100);
+        var length = output.ToString().Length;
+        await Task.Delay(1100);
+        Assert.Equal(length, output.ToString().Length);
+    }
+
     private class TestContext : IWorkContextCore
     {
         public string ContextId => "same";
