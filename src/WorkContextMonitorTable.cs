@@ -48,7 +48,7 @@ public class WorkContextMonitorTable
     /// Frames from the framework and from this registry and its helper extensions are dropped so
     /// the recorded path starts at the caller that created the work context.
     /// </summary>
-    private static Regex IgnoreNamespacePatterh = new Regex("^System|^Microsoft|^LanroVia.WorkContextScopeCreateExtensions|^LanroVia.QuantumContextExtensions|^LanroVia.WorkContextMonitorTable", RegexOptions.Compiled);
+    private static Regex IgnoreNamespacePattern = new Regex("^System|^Microsoft|^LanroVia.WorkContextScopeCreateExtensions|^LanroVia.QuantumContextExtensions|^LanroVia.WorkContextMonitorTable", RegexOptions.Compiled);
     private static Regex IgnoreMethodNamePattern = new Regex("^lambda", RegexOptions.Compiled);
     
     internal void AddWorkContextMonitor(IWorkContextCore workContext, string scopeName)
@@ -67,7 +67,7 @@ public class WorkContextMonitorTable
             if (IgnoreMethodNamePattern.IsMatch(m.Name))
                 continue;
 
-            if (IgnoreNamespacePatterh.IsMatch(m.DeclaringType.FullName))
+            if (IgnoreNamespacePattern.IsMatch(m.DeclaringType.FullName))
             {
                 continue;
             }
