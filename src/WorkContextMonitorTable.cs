@@ -75,10 +75,9 @@ public class WorkContextMonitorTable
             stacks.Add($"{m.DeclaringType.FullName}.{m.Name}");
         }
         var monitor = new WorkContextMonitorInfo(workContext.ContextId, scopeName, stacks.ToArray());
-        var result = WorkContexts.TryAdd(workContext.ContextId, monitor);
         // A failed add means the id is already tracked; the existing entry is kept and only a
         // warning is logged.
-        if (!result)
+        if (!WorkContexts.TryAdd(workContext.ContextId, monitor))
         {
             QuantumContexts.Context.BootstrapLogger.LogWarning("AddWorkContextMonitor Fail #" + workContext.ContextId);
             return;
@@ -89,8 +88,7 @@ public class WorkContextMonitorTable
 
     private void RemoveWorkContextMonitor(IWorkContextCore workContext)
     {
-        var result = WorkContexts.TryRemove(workContext.ContextId, out var removeItem);
-        if (!result)
+        if (!WorkContexts.TryRemove(workContext.ContextId, out _))
         {
             QuantumContexts.Context.BootstrapLogger.LogWarning("RemoveWorkContextMonitor Fail #" + workContext.ContextId);
         }
